@@ -1,0 +1,2 @@
+namespace ElvaVik.Tests;
+public class Platzhalter { [Fact] public void Leer() { } }
