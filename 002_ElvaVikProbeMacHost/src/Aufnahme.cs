@@ -123,6 +123,8 @@ public sealed class Aufnahme : IDesktopAufnahme
         var drm = Drm;
         var anzeige = drm is null ? X11.Oeffne() : IntPtr.Zero;
         var wurzel = drm is null ? X11.XDefaultRootWindow(anzeige) : IntPtr.Zero;
+        // Fängt X-Fehler ab (etwa XGetImage auf einem geschrumpften Schirm): XGetImage liefert dann 0.
+        var xfehler = drm is null ? new X11Bildfehler(anzeige) : null;
         var packer = new OpenH264VideoEncoder(bibliothek);
         try
         {
@@ -189,7 +191,7 @@ public sealed class Aufnahme : IDesktopAufnahme
             }
             catch (OperationCanceledException) { }
             catch (Exception ausnahme) { _melde("Aufnahme abgebrochen: " + ausnahme.Message); }
-            finally { if (anzeige != IntPtr.Zero) X11.XCloseDisplay(anzeige); }
+            finally { xfehler?.Dispose(); if (anzeige != IntPtr.Zero) X11.XCloseDisplay(anzeige); }
         }
         finally { if (packer is not null) await packer.DisposeAsync(); }
     }
