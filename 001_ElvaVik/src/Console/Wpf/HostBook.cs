@@ -59,7 +59,7 @@ public sealed class HostBook
         // entries are not re-added.
         foreach (var s in stored.Where(s => s.DirectoryId is not null))
         {
-            _entries.Add(new HostEntry { Url = s.Url, DirectoryId = s.DirectoryId, DefaultName = s.DefaultName, Note = s.Note, CustomName = s.CustomName, Gruppe = s.Gruppe, Favorit = s.Favorit, Order = s.Order });
+            _entries.Add(new HostEntry { Url = s.Url, DirectoryId = s.DirectoryId, ShortId = s.ShortId, DefaultName = s.DefaultName, Note = s.Note, CustomName = s.CustomName, Gruppe = s.Gruppe, Favorit = s.Favorit, Order = s.Order });
             order++;
         }
         LadeGruppen();
@@ -190,6 +190,7 @@ public sealed class HostBook
         Sort();
         int fromIndex = _entries.IndexOf(entry), toIndex = _entries.IndexOf(ziel);
         if (fromIndex < 0 || toIndex < 0 || fromIndex == toIndex) return;
+        if (fromIndex < toIndex) toIndex--;
         _entries.RemoveAt(fromIndex);
         _entries.Insert(Math.Min(toIndex, _entries.Count), entry);
         for (int i = 0; i < _entries.Count; i++) _entries[i].Order = i;

@@ -220,8 +220,8 @@ namespace ElvaVik.Probe.Kern
 
                 byte[] puffer = new byte[StueckBytes];
                 long gesendet = 0;
-                // An offset of 0, or one not below the size, restarts from the beginning.
-                if (_bereitAb > 0 && _bereitAb < groesse)
+                // An offset of 0, or one above the size, restarts; one equal to the size sends only file-end.
+                if (_bereitAb > 0 && _bereitAb <= groesse)
                 {
                     if (strom.CanSeek)
                     {
