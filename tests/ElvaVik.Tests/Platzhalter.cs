@@ -1,2 +1,0 @@
-namespace ElvaVik.Tests;
-public class Platzhalter { [Fact] public void Leer() { } }
