@@ -1,8 +1,13 @@
+extern alias host;
 using System.Collections.Concurrent;
+using System.Reflection;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using ElvaVik.Console.Wpf;
 using ElvaVik.Probe.Kern;
+using ElvaVik.Transport.WebRtc;
+using host::ElvaVik.Shell.Windows;
 
 namespace ElvaVik.Tests;
 
@@ -265,5 +270,118 @@ public sealed class BetrachterTests : IDisposable
         weg.Bearbeite("file-result", """{"kind":"file-result","dir":"up","ok":true,"text":"Empfangen"}""");
         Assert.Equal((true, "Empfangen"), await lauf);
         Assert.Equal(100, weg.Fortgesetzt);
+    }
+
+    /// <summary>
+    /// Eine offene Sitzung über den Stand-in-Transport, wie <c>TryConnectAsync</c> sie zusammensetzt; der
+    /// Sender spielt den Rechner, <c>anfragen</c> sind die Steuermeldungen des Betrachters an ihn.
+    /// </summary>
+    private static async Task<(Fernsitzung Sitzung, WebRtcVideoSender Rechner, BlockingCollection<JsonElement> Anfragen)> OffeneSitzungAsync()
+    {
+        const BindingFlags Verborgen = BindingFlags.NonPublic | BindingFlags.Instance;
+        var rechner = new WebRtcVideoSender(_ => { });
+        var empfaenger = new WebRtcVideoReceiver(Verbindungsprotokoll.Logger, k => { rechner.AddIceCandidate(k); return Task.CompletedTask; }, []);
+        empfaenger.AcceptAnswer(await rechner.AcceptOfferAsync((await empfaenger.CreateOfferAsync()).Sdp));
+        for (var i = 0; i < 500 && !empfaenger.IsControlChannelOpen; i++) await Task.Delay(20);
+        var quelle = new RelayedWebRtcSource("https://turn.vermittlung.example", "token", "host");
+        typeof(RelayedWebRtcSource).GetField("_receiver", Verborgen)!.SetValue(quelle, empfaenger);
+        var sitzung = (Fernsitzung)Activator.CreateInstance(typeof(Fernsitzung), Verborgen, null, [quelle], null)!;
+        var steuermeldung = typeof(Fernsitzung).GetMethod("EmpfangeSteuermeldung", Verborgen)!.CreateDelegate<Action<string>>(sitzung);
+        empfaenger.ControlMessageReceived += steuermeldung;
+        var anfragen = new BlockingCollection<JsonElement>();
+        rechner.ControlMessageReceived += m => anfragen.Add(JsonDocument.Parse(m).RootElement.Clone());
+        Assert.True(sitzung.IstOffen);
+        return (sitzung, rechner, anfragen);
+    }
+
+    private static JsonElement Anfrage(BlockingCollection<JsonElement> anfragen, string art)
+    {
+        while (anfragen.TryTake(out var a, 10_000))
+            if (a.GetProperty("kind").GetString() == art) return a;
+        throw new TimeoutException(art);
+    }
+
+    private static void Antworte(WebRtcVideoSender rechner, object nachricht) =>
+        Assert.True(rechner.SendControl(JsonSerializer.Serialize(nachricht)));
+
+    [Fact]
+    public async Task Sitzung_Aktionen_und_Werkzeuge_mit_den_Antworten_des_Rechners()
+    {
+        var (sitzung, rechner, anfragen) = await OffeneSitzungAsync();
+        await using var h = rechner;
+        await using var s = sitzung;
+        var liste = sitzung.HoleSitzungsaktionenAsync();
+        Anfrage(anfragen, "sa-list");
+        Antworte(rechner, new { kind = "sa-list", aktionen = new object[] { 1, new { titel = "ohne Kennung" },
+            new { id = "neustart", titel = "Neu starten", beschreibung = "Startet neu", bestaetigen = true, trennt = true, kommtZurueck = true, danach = "warten" } } });
+        Assert.Equal([new Fernsitzung.Sitzungsaktion("neustart", "Neu starten", "Startet neu", true, true, true, "warten")], await liste);
+        var lauf = sitzung.FuehreSitzungsaktionAsync("neustart");
+        var tag = Anfrage(anfragen, "sa-run").GetProperty("tag").GetString();
+        Antworte(rechner, new { kind = "sa-ergebnis", tag = "fremd", gelungen = false, meldung = "nicht meins" });
+        Antworte(rechner, new { kind = "sa-ergebnis", tag, gelungen = true, meldung = "Wird neu gestartet" });
+        Assert.Equal(new Fernsitzung.Aktionantwort(true, "Wird neu gestartet"), await lauf);
+
+        var werkzeuge = sitzung.HoleWerkzeugeAsync();
+        Anfrage(anfragen, "qf-list");
+        Antworte(rechner, new { kind = "qf-list", werkzeuge = new[] { new Werkzeugangebot("netz", "Netzwerk", "Diagnose", CapturesOutput: true),
+            new Werkzeugangebot("ordner-inhalt", "Ordner", "Dateien", AcceptsPath: true) } });
+        Assert.Equal([new Fernsitzung.Werkzeug("netz", "Netzwerk", "Diagnose", true), new Fernsitzung.Werkzeug("ordner-inhalt", "Ordner", "Dateien", false, true)],
+            await werkzeuge);
+        var werkzeuglauf = sitzung.FuehreWerkzeugAsync("netz");
+        tag = Anfrage(anfragen, "qf-run").GetProperty("tag").GetString();
+        Antworte(rechner, new { kind = "qf-ergebnis", tag, angenommen = true, gelungen = true, ausgabe = new string('a', 16_000) });
+        Assert.Equal(new Fernsitzung.Werkzeugergebnis(true, true, new string('a', 16_000)), await werkzeuglauf);
+    }
+
+    [Fact]
+    public async Task Sitzung_Chat_mit_Zustellstand_und_Zeilen_vom_Rechner()
+    {
+        var (sitzung, rechner, anfragen) = await OffeneSitzungAsync();
+        await using var h = rechner;
+        await using var s = sitzung;
+        var gemeldet = new BlockingCollection<Fernsitzung.Chatzeile>();
+        sitzung.Chat += gemeldet.Add;
+        Assert.True(sitzung.SendeChat("  Hallo  "));
+        Assert.False(sitzung.SendeChat(" "));
+        var tag = Anfrage(anfragen, "chat").GetProperty("tag").GetString()!;
+        Antworte(rechner, new { kind = "chat", text = "Wer ist da?", tag = "h1" });
+        Antworte(rechner, new { kind = "chat", text = "" });
+        Antworte(rechner, new { kind = "chat-stand", tag, stand = "zugestellt" });
+        for (var i = 0; i < 3; i++) Assert.True(gemeldet.TryTake(out _, 10_000));
+        Assert.Equal([new Fernsitzung.Chatzeile(true, "Hallo", tag, "zugestellt"), new Fernsitzung.Chatzeile(false, "Wer ist da?", "h1")],
+            sitzung.Chatverlauf);
+    }
+
+    [Fact]
+    public async Task Sitzung_andere_Meldungen_laufen_an_den_Antworten_vorbei()
+    {
+        var (sitzung, rechner, anfragen) = await OffeneSitzungAsync();
+        await using var h = rechner;
+        await using var s = sitzung;
+        var meldungen = new BlockingCollection<string>();
+        sitzung.Steuermeldung += (art, text) => meldungen.Add(art + ":" + text);
+        sitzung.AblageHolen();
+        Anfrage(anfragen, "clip-get");
+        // Unlesbares und Fremdes bleibt bei den Antworten hängen, ohne zu werfen.
+        Antworte(rechner, new { kind = "qf-ergebnis", tag = 5 });
+        Antworte(rechner, new { kind = "sa-list", aktionen = "keine" });
+        Antworte(rechner, new { kind = "clip", text = "aus der Ablage" });
+        Antworte(rechner, new { kind = "netzlage", text = "gut" });
+        Assert.Equal(["clip:aus der Ablage", "netzlage:gut"], meldungen.GetConsumingEnumerable().Take(2).ToArray());
+    }
+
+    [Fact]
+    public void Sitzung_liest_Bildschirmliste_und_Zielzeiger()
+    {
+        var (schirme, aktiv) = Fernsitzung.LiesBildschirme(
+            """{"kind":"disp-list","aktiv":1,"alle":99,"displays":[{"i":0,"name":"DP-1","w":1920,"h":1080,"haupt":true},{"i":1,"name":"HDMI-1","w":1280,"h":1024}]}""");
+        Assert.Equal(1, aktiv);
+        Assert.Equal([new Fernsitzung.Bildschirm(0, "DP-1", 1920, 1080, true), new Fernsitzung.Bildschirm(1, "HDMI-1", 1280, 1024, false),
+            new Fernsitzung.Bildschirm(99, "", 3200, 1080, false)], schirme);
+        Assert.Single(Fernsitzung.LiesBildschirme("""{"alle":99,"displays":[{"i":0,"name":3}]}""").Schirme);
+        Assert.Empty(Fernsitzung.LiesBildschirme("kein json").Schirme);
+        Assert.Equal((0.5, 0.25), Fernsitzung.LiesZeiger("0.5;0.25"));
+        foreach (var falsch in new[] { null, "0,5;0.25", "0.5", "1.5;0", "0.1;0.2;0.3" })
+            Assert.Null(Fernsitzung.LiesZeiger(falsch));
     }
 }
