@@ -1,6 +1,8 @@
 extern alias host;
 using System.Collections.Concurrent;
+using System.Net;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -255,6 +257,10 @@ public sealed class BetrachterTests : IDisposable
         var imCode = Directory.GetFiles(wurzel, "*.cs", SearchOption.AllDirectories)
             .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(T\\.[A-Za-z.]+[A-Za-z])\"").Select(m => m.Groups[1].Value));
         Assert.All(imCode, k => Assert.Contains(k, de.Keys));
+        // Die Ablehnungswörter des Rechners werden zu T.Gast.Fehler.<Wort>; anderer Text bleibt, wie er ist.
+        foreach (var wort in new[] { "Abgelehnt", "Belegt", "Gesperrt", "Widerrufen", "PinFalsch", "PinAbgelaufen", "ZuVieleVersuche" })
+            Assert.True(Fremdzugangsmeldung.Schluessel(wort) == wort && de.ContainsKey("T.Gast.Fehler." + wort), wort);
+        Assert.Null(Fremdzugangsmeldung.Schluessel("abgelehnt"));
     }
 
     [Fact]
@@ -270,6 +276,78 @@ public sealed class BetrachterTests : IDisposable
         weg.Bearbeite("file-result", """{"kind":"file-result","dir":"up","ok":true,"text":"Empfangen"}""");
         Assert.Equal((true, "Empfangen"), await lauf);
         Assert.Equal(100, weg.Fortgesetzt);
+    }
+
+    [Fact]
+    public async Task Verbindung_verwirft_nur_aussichtslose_Wegkandidaten()
+    {
+        var eigener = new TaskCompletionSource<IceCandidate>();
+        await using var empfaenger = new WebRtcVideoReceiver(Verbindungsprotokoll.Logger, k => { eigener.TrySetResult(k); return Task.CompletedTask; }, []);
+        await empfaenger.CreateOfferAsync();
+        // Der Kandidat des Stand-in-Transports (Schleife, tcp passiv) und ein aktiver auf Port 9 bleiben.
+        Assert.False(Netzwegfilter.IstAussichtslos((await eigener.Task.WaitAsync(TimeSpan.FromSeconds(10))).Candidate));
+        Assert.False(Netzwegfilter.IstAussichtslos("candidate:2 1 tcp 1518280447 127.0.0.1 9 typ host tcptype active"));
+        Assert.False(Netzwegfilter.IstAussichtslos("candidate:3 1 UDP 41885439 203.0.113.7 3478 typ relay raddr 0.0.0.0 rport 0"));
+        foreach (var k in new[] { null, " ", "kein Kandidat", "candidate:1 1 udp 1 169.254.3.4 5000 typ host",
+                     "candidate:1 1 udp 1 fe80::1 5000 typ host", "candidate:1 1 udp 1 a1b2.local 5000 typ host",
+                     "candidate:1 1 sctp 1 10.0.0.1 5000 typ host", "candidate:1 1 udp 1 10.0.0.1 70000 typ host" })
+            Assert.True(Netzwegfilter.IstAussichtslos(k), k);
+    }
+
+    [Fact]
+    public void Verbindung_Abrissregel_und_Empfangsbericht()
+    {
+        static TimeSpan Ms(int ms) => TimeSpan.FromMilliseconds(ms);
+        Assert.True(RelayedWebRtcSource.AbrissErkannt(2000, Ms(7000), Ms(1600)));
+        Assert.False(RelayedWebRtcSource.AbrissErkannt(2000, Ms(7000), Ms(1600), kanalBelegt: true));
+        Assert.True(RelayedWebRtcSource.AbrissErkannt(5000, Ms(7000), Ms(1600), kanalBelegt: true));
+        Assert.False(RelayedWebRtcSource.AbrissErkannt(9000, Ms(6000), Ms(9000)));
+        Assert.False(RelayedWebRtcSource.AbrissErkannt(9000, Ms(9000), Ms(9000), steuerStille: Ms(1000)));
+        Assert.False(RelayedWebRtcSource.AbrissErkannt(9000, null));
+
+        var werte = new Betrachterwerte();
+        werte.BildGezeigt();
+        werte.BildGezeigt();
+        using var bericht = JsonDocument.Parse(RelayedWebRtcSource.Empfangsbericht(1200,
+            new WebRtcVideoReceiver.Empfangsmesswerte(10, 1, 2, 3), 350, werte.Felder(Environment.TickCount64 + 1000)));
+        var b = bericht.RootElement;
+        Assert.Equal(("report", 1200, 10, 1, 2, 3, 350, 2), (b.GetProperty("kind").GetString(), b.GetProperty("bytes").GetInt32(),
+            b.GetProperty("pakete").GetInt32(), b.GetProperty("fehlend").GetInt32(), b.GetProperty("nachzuegler").GetInt32(),
+            b.GetProperty("unvollstaendig").GetInt32(), b.GetProperty("erstesBildMs").GetInt32(), b.GetProperty("gezeigt").GetInt32()));
+    }
+
+    [Fact]
+    public void Zugang_Helfername_aus_der_Anmeldung_und_abgewiesene_Anmeldung()
+    {
+        static string Jwt(string nutzlast) => "kopf." + Convert.ToBase64String(Encoding.UTF8.GetBytes(nutzlast))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".signatur";
+        var (vorgabe, name) = (Helferangaben.Vorgabe, Helferangaben.Name);
+        var gemeldet = new List<string>();
+        void Merke(string t) => gemeldet.Add(t);
+        Zugangspruefung.TokenAbgelehnt += Merke;
+        try
+        {
+            Helferangaben.Vorgabe = Helfername.AusToken(Jwt("""{"name":"Anna Äberle ?","sub":"7"}"""), "anna@example.org");
+            Helferangaben.Name = " ";
+            Assert.Equal("Anna Äberle ?", ViewerIdentity.Label);
+            Helferangaben.Name = "Praxis-Support";
+            Assert.Equal("Praxis-Support", ViewerIdentity.Label);
+            Assert.Equal("anna@example.org", Helfername.AusToken(Jwt("""{"sub":"7"}"""), "anna@example.org"));
+            Assert.Equal("anna", Helfername.AusToken("a.%%%.c", " anna "));
+            Assert.Null(Helfername.AusToken("undurchsichtig", ""));
+
+            var token = Guid.NewGuid().ToString("N");
+            Assert.False(Zugangspruefung.PruefeAblehnung(HttpStatusCode.Forbidden, token));
+            Assert.False(Zugangspruefung.PruefeAblehnung(HttpStatusCode.Unauthorized, " "));
+            Assert.True(Zugangspruefung.PruefeAblehnung(HttpStatusCode.Unauthorized, token));
+            Assert.True(Zugangspruefung.PruefeAblehnung(HttpStatusCode.Unauthorized, token));
+            Assert.Equal([token], gemeldet);
+        }
+        finally
+        {
+            (Helferangaben.Vorgabe, Helferangaben.Name) = (vorgabe, name);
+            Zugangspruefung.TokenAbgelehnt -= Merke;
+        }
     }
 
     /// <summary>
