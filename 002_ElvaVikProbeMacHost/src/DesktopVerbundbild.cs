@@ -44,7 +44,7 @@ internal sealed class DesktopVerbundbild
             // An odd generation still advances and clears the image, but its frames are never
             // copied in.
             if (!Generation(generation) || (generation & 1) != 0) return;
-            _plan.Kopiere(teil, quelle, breite, hoehe, stride, _bild, _plan.Breite * 4, drehung: drehung);
+            _plan.Kopiere(teil, quelle, breite, hoehe, stride, _bild, _plan.Breite * 4, vierteldrehungen: drehung);
             _geaendert = true;
         }
     }

@@ -215,8 +215,9 @@ internal sealed unsafe partial class DrmQuelle : IDisposable
                         e => e.PlaneId != ebene.PlaneId && e.Breite <= 512))
             {
                 var zweit = Abbilde(ueber.FbId);
+                var lage = Eigenschaften(ueber.PlaneId);
                 if (zweit != null && zweit.Format == FormatArgb)
-                    Mische(zweit, ueber.X, ueber.Y, ziel, breite, hoehe);
+                    Mische(zweit, (int)lage.GetValueOrDefault("CRTC_X", 0ul), (int)lage.GetValueOrDefault("CRTC_Y", 0ul), ziel, breite, hoehe);
             }
         }
         if (_abbilder.Count > 12)

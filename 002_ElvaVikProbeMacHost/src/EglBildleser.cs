@@ -160,6 +160,84 @@ internal sealed class EglBildleser : IDisposable
         finally { Marshal.FreeCoTaskMem(source); }
     }
     /// <summary>
+    /// Liest ein eingeführtes Bild über die Grafikkarte nach <paramref name="ziel"/>: BGRA, 4 Bytes je
+    /// Pixel, Zeilen ohne Abstand, in der Zeilenfolge des Puffers. Der Shader vertauscht die Kanäle,
+    /// damit das RGBA-Lesen die Bytes B, G, R, A schreibt.
+    /// </summary>
+    public unsafe void Lies(nint bild, int breite, int hoehe, byte* ziel)
+    {
+        Aktiv();
+        try
+        {
+            if (_programm == 0) Baue();
+            glActiveTexture(0x84C0);
+            glBindTexture(0x8D65 /*TEXTURE_EXTERNAL_OES*/, _externTextur);
+            Naechster(0x8D65);
+            _binde(0x8D65, bild);
+            if (breite != _leseBreite || hoehe != _leseHoehe)
+            {
+                glBindTexture(0x0DE1, _leseTextur);
+                glTexImage2D(0x0DE1, 0, 0x1908 /*RGBA*/, breite, hoehe, 0, 0x1908, 0x1401 /*UNSIGNED_BYTE*/, null);
+                Naechster(0x0DE1);
+                _leseBreite = breite;
+                _leseHoehe = hoehe;
+            }
+            glBindFramebuffer(0x8D40, _fbo);
+            glFramebufferTexture2D(0x8D40, 0x8CE0 /*COLOR_ATTACHMENT0*/, 0x0DE1, _leseTextur, 0);
+            if (glCheckFramebufferStatus(0x8D40) != 0x8CD5) throw new InvalidOperationException("GPU-Lesepuffer unvollständig.");
+            glViewport(0, 0, breite, hoehe);
+            glUseProgram(_programm);
+            glUniform1i(glGetUniformLocation(_programm, "bild"), 0);
+            var ecken = stackalloc float[] { -1, -1, 1, -1, -1, 1, 1, 1 };
+            glEnableVertexAttribArray(0);
+            glVertexAttribPointer(0, 2, 0x1406 /*FLOAT*/, 0, 0, ecken);
+            glDrawArrays(5 /*TRIANGLE_STRIP*/, 0, 4);
+            glDisableVertexAttribArray(0);
+            glPixelStorei(0x0D05 /*PACK_ALIGNMENT*/, 1);
+            glReadPixels(0, 0, breite, hoehe, 0x1908, 0x1401, ziel);
+            var fehler = glGetError();
+            glBindFramebuffer(0x8D40, 0);
+            if (fehler != 0) throw new InvalidOperationException($"GPU-Bild lesen: GL 0x{fehler:x}.");
+        }
+        finally { Frei(); }
+    }
+
+    /// <summary>
+    /// Einmal: Texturen und das Leseprogramm. highp, weil mediump-Koordinaten bei 4K ganze Pixel verlieren.
+    /// </summary>
+    private void Baue()
+    {
+        if (_externTextur == 0) glGenTextures(1, out _externTextur);
+        if (_leseTextur == 0) glGenTextures(1, out _leseTextur);
+        var ecke = Shader(0x8B31, "attribute vec2 lage; varying highp vec2 t; void main(){ t = (lage + 1.0) * 0.5; gl_Position = vec4(lage, 0.0, 1.0); }");
+        uint flaeche;
+        try
+        {
+            flaeche = Shader(0x8B30, "#extension GL_OES_EGL_image_external : require\nprecision highp float;\n" +
+                "uniform samplerExternalOES bild; varying highp vec2 t; void main(){ gl_FragColor = texture2D(bild, t).bgra; }");
+        }
+        catch { glDeleteShader(ecke); throw; }
+        var programm = glCreateProgram();
+        glAttachShader(programm, ecke);
+        glAttachShader(programm, flaeche);
+        glBindAttribLocation(programm, 0, "lage");
+        glLinkProgram(programm);
+        glDeleteShader(ecke);
+        glDeleteShader(flaeche);
+        glGetProgramiv(programm, 0x8B82 /*LINK_STATUS*/, out var ok);
+        if (ok == 0) { glDeleteProgram(programm); throw new NotSupportedException("GPU-Leseprogramm nicht bindbar."); }
+        _programm = programm;
+    }
+
+    /// <summary>Pixelgenau abtasten und am Rand nicht wiederholen.</summary>
+    private static void Naechster(uint ziel)
+    {
+        glTexParameteri(ziel, 0x2801, 0x2600);
+        glTexParameteri(ziel, 0x2800, 0x2600);
+        glTexParameteri(ziel, 0x2802, 0x812F);
+        glTexParameteri(ziel, 0x2803, 0x812F);
+    }
+    /// <summary>
     /// A zero handle is ignored, so callers need not check before releasing.
     /// </summary>
     public void Gib(nint bild) { if (bild != 0) _zerstoere(_display, bild); }
