@@ -1,23 +1,17 @@
 extern alias host;
 
-using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
+using ElvaVik.Codec.Abstractions;
+using host::ElvaVik.Codec.OpenH264;
 using host::ElvaVik.Probe.MacHost;
 
 namespace ElvaVik.Tests;
 
-/// <summary>
-/// Die Bildschirmtests laufen allein: fremde Fenster würden das ruhige Bild stören. Eine gehaltene
-/// Verbindung hält Xvfb davon ab, sich zwischen den Tests zurückzusetzen (dann nimmt es keine an).
-/// </summary>
+/// <summary>Die Bildschirmtests laufen allein: fremde Fenster störten das ruhige Bild, PATH wird umgestellt.</summary>
 [CollectionDefinition(nameof(HostBildTests), DisableParallelization = true)]
-public sealed class HostBildFolge : ICollectionFixture<HostBildFolge>, IDisposable
-{
-    private readonly nint _anzeige = Environment.GetEnvironmentVariable("DISPLAY") is { Length: > 0 } ? X11.Oeffne() : 0;
-    public void Dispose() { if (_anzeige != 0) X11.XCloseDisplay(_anzeige); }
-}
+public class HostBildFolge;
 
-/// <summary>Bildaufnahme und H.264-Kodierung des Hosts unter Xvfb, Verbundansicht, Mutter-Lage.</summary>
+/// <summary>H.264-Kodierung, Verbundquelle unter Xvfb, Verbundplan und Mutter-Lage des Hosts.</summary>
 [Collection(nameof(HostBildTests))]
 public class HostBildTests
 {
@@ -30,108 +24,44 @@ public class HostBildTests
         }
     }
 
-    private sealed record Bild(byte[] Daten, bool Schluessel, long Generation);
-
-    private static async Task<Bild> NaechstesAsync(ConcurrentQueue<Bild> bilder, int ms = 3000)
-    {
-        var ende = Environment.TickCount64 + ms;
-        Bild? bild;
-        while (!bilder.TryDequeue(out bild))
-        {
-            Assert.True(Environment.TickCount64 < ende, "kein Bild");
-            await Task.Delay(10);
-        }
-        return bild;
-    }
-
     [MitAnzeige]
-    public async Task Aufnahme_sendet_Schluesselbild_dann_nur_Aenderungen_Sekundentakt_und_Angefordertes()
+    public async Task Verbund_zweier_Bildschirme_wird_gelesen_und_dekodierbar_kodiert()
     {
-        var bilder = new ConcurrentQueue<Bild>();
-        var aufnahme = await Aufnahme.StarteGeschuetztAsync(0, (d, k, g) => bilder.Enqueue(new(d, k, g)), () => 0, _ => { });
+        var (schirm, links) = ZweiHaelften();
+        var packer = await OpenH264Beschaffung.StelleSicherAsync();
+        Assert.True(packer.Erfolg, packer.Meldung);
+        var kodierer = new OpenH264VideoEncoder(packer.Pfad!);
         using var dekoder = new H264Dekoder();
-        try
-        {
-            var erstes = await NaechstesAsync(bilder);
-            Assert.True(erstes.Schluessel);
-            Assert.Equal((aufnahme.Breite, aufnahme.Hoehe), dekoder.Lies(erstes.Daten).Groesse);
-            // Ruhiges Bild: in 2,5 s nur der Sekundentakt, keine 50 Bilder.
-            await Task.Delay(2500);
-            Assert.InRange(bilder.Count, 1, 3);
-            Assert.All(bilder, b => Assert.False(b.Schluessel));
-            bilder.Clear();
-            // Gleich nach einem Taktbild geändert: das nächste Bild kommt lange vor dem nächsten Takt.
-            await NaechstesAsync(bilder);
-            try
-            {
-                Hintergrund(0x3366cc);
-                await NaechstesAsync(bilder, 600);
-            }
-            finally { Hintergrund(null); }
-            // Angefordert gleich nach einem Taktbild, bei ruhigem Bild: ein Schlüsselbild vor dem nächsten Takt.
-            await Task.Delay(300);
-            bilder.Clear();
-            await NaechstesAsync(bilder);
-            aufnahme.FordereSchluesselbild();
-            Assert.True((await NaechstesAsync(bilder, 600)).Schluessel);
-        }
-        finally { await aufnahme.StoppeAsync(); }
-    }
-
-    [MitAnzeige]
-    public async Task Ungerade_Schutzgeneration_schwaerzt_das_Bild_und_erzwingt_ein_Schluesselbild()
-    {
-        var bilder = new ConcurrentQueue<Bild>();
-        long generation = 0;
         Hintergrund(0x3366cc);
-        var aufnahme = await Aufnahme.StarteGeschuetztAsync(0, (d, k, g) => bilder.Enqueue(new(d, k, g)), () => Interlocked.Read(ref generation), _ => { });
-        using var dekoder = new H264Dekoder();
         try
         {
-            Assert.InRange(dekoder.Lies((await NaechstesAsync(bilder)).Daten).Helligkeit.Min, 90, 110);
-            Interlocked.Exchange(ref generation, 1);
-            Bild bild;
-            do bild = await NaechstesAsync(bilder); while (bild.Generation != 1);
-            var (_, (min, max)) = dekoder.Lies(bild.Daten);
-            Assert.InRange(min, 14, 18);
-            Assert.InRange(max, 14, 18);
-            // Eine neue Generation bei unverändert schwarzem Bild: sofort ein Schlüsselbild.
-            Interlocked.Exchange(ref generation, 3);
-            do bild = await NaechstesAsync(bilder, 600); while (bild.Generation != 3);
-            Assert.True(bild.Schluessel);
+            using var quelle = new X11Verbundquelle();
+            Assert.Equal(new DesktopBildbereich[] { new(0, 0, links, schirm.Height), new(links, 0, schirm.Width - links, schirm.Height) }, quelle.Bereiche);
+            Assert.Equal(new DesktopBildbereich(0, 0, schirm.Width, schirm.Height), quelle.Desktopbereich);
+            var plan = new DesktopVerbund(quelle.Bereiche);
+            var bild = new byte[plan.Bytes];
+            Assert.Equal(2, quelle.Lies(plan, bild));
+            await kodierer.InitializeAsync(new VideoEncoderOptions
+            {
+                Width = plan.Breite, Height = plan.Hoehe, TargetFps = 20, TargetBitrateBps = 6_000_000, KeyframeIntervalFrames = 1200, LowLatency = true,
+            });
+            EncodedFrame? Kodiere(long ms) => kodierer.EncodeAsync(EncoderInputFrame.FromCpuBuffer(bild, plan.Breite, plan.Hoehe, plan.Breite * 4, ms * 1000)).Result;
+            var erstes = Kodiere(0)!;
+            Assert.True(erstes.IsKeyframe);
+            Assert.Equal(new byte[] { 0, 0, 0, 1 }, erstes.Payload[..4].ToArray());
+            // Blau (0x33, 0x66, 0xcc) ergibt Y = 100 im begrenzten Wertebereich.
+            var ((breite, hoehe), (min, max)) = dekoder.Lies(erstes.Payload.ToArray());
+            Assert.Equal((plan.Breite, plan.Hoehe), (breite, hoehe));
+            Assert.InRange(min, 98, 102);
+            Assert.InRange(max, 98, 102);
+            Assert.False(Kodiere(50)?.IsKeyframe ?? false);
+            kodierer.RequestKeyframe();
+            Assert.True(Kodiere(100)!.IsKeyframe);
         }
         finally
         {
-            await aufnahme.StoppeAsync();
+            await kodierer.DisposeAsync();
             Hintergrund(null);
-        }
-    }
-
-    [MitAnzeige]
-    public async Task Verbund_aus_zwei_Bildschirmen_ergibt_ein_gemeinsames_Bild()
-    {
-        var anzeige = X11.Oeffne();
-        var schirm = X11.Bildschirme(anzeige)[0];
-        X11.XCloseDisplay(anzeige);
-        var links = schirm.Width / 2;
-        LinuxDesktoplage.Uebernehme(new LinuxAnordnung(DateTime.UtcNow, [
-            new("L", new DesktopBildbereich(0, 0, links, schirm.Height)),
-            new("R", new DesktopBildbereich(links, 0, schirm.Width - links, schirm.Height))]));
-        var bilder = new ConcurrentQueue<Bild>();
-        var aufnahme = await Aufnahme.StarteDesktopAsync(99, (d, k, g) => bilder.Enqueue(new(d, k, g)), () => 0, _ => { });
-        using var dekoder = new H264Dekoder();
-        try
-        {
-            Assert.True(aufnahme.IstVerbund);
-            Assert.Equal(99u, aufnahme.DisplayId);
-            Assert.Equal(new DesktopBildbereich(0, 0, schirm.Width, schirm.Height), aufnahme.Desktopbereich);
-            var erstes = await NaechstesAsync(bilder);
-            Assert.True(erstes.Schluessel);
-            Assert.Equal((schirm.Width & ~1, schirm.Height & ~1), dekoder.Lies(erstes.Daten).Groesse);
-        }
-        finally
-        {
-            await aufnahme.StoppeAsync();
             LinuxDesktoplage.Uebernehme(new LinuxAnordnung(DateTime.MinValue, []));
         }
     }
@@ -144,6 +74,19 @@ public class HostBildTests
         Assert.Equal((3840, 1440), (plan.Breite, plan.Hoehe));
         Assert.Equal(new DesktopBildbereich(0, 0, 2560, 1440), plan.Ziel(0));
         Assert.Equal(new DesktopBildbereich(2560, 360, 1280, 720), plan.Ziel(1));
+    }
+
+    [Fact]
+    public void Schutzgeneration_schwaerzt_den_Verbund_und_verwirft_ein_halb_geschuetztes_Bild()
+    {
+        var bild = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 };
+        Assert.Equal(0, DesktopVerbund.PruefeGeneration(bild, 0, 0));
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, bild);
+        Assert.Equal(1, DesktopVerbund.PruefeGeneration(bild, 0, 1));
+        Assert.Equal(new byte[] { 0, 0, 0, 255, 0, 0, 0, 255 }, bild);
+        bild[0] = 9;
+        Assert.Null(DesktopVerbund.PruefeGeneration(bild, 1, 2));
+        Assert.Equal(0, bild[0]);
     }
 
     [Fact]
@@ -189,8 +132,24 @@ public class HostBildTests
         }
     }
 
+    /// <summary>
+    /// Legt zwei Bildschirme als linke und rechte Hälfte des Xvfb-Bildschirms fest (in umgekehrter
+    /// Reihenfolge gemeldet); liefert den Bildschirm und die Breite der linken Hälfte.
+    /// </summary>
+    internal static (Bildschirm Schirm, int Links) ZweiHaelften()
+    {
+        var anzeige = X11.Oeffne();
+        var schirm = X11.Bildschirme(anzeige)[0];
+        X11.XCloseDisplay(anzeige);
+        var links = schirm.Width / 2;
+        LinuxDesktoplage.Uebernehme(new LinuxAnordnung(DateTime.UtcNow, [
+            new("R", new DesktopBildbereich(links, 0, schirm.Width - links, schirm.Height)),
+            new("L", new DesktopBildbereich(0, 0, links, schirm.Height))]));
+        return (schirm, links);
+    }
+
     /// <summary>Färbt das Wurzelfenster ein; null gibt ihm seinen Vorgabehintergrund zurück.</summary>
-    private static void Hintergrund(ulong? farbe)
+    internal static void Hintergrund(ulong? farbe)
     {
         var anzeige = X11.Oeffne();
         var wurzel = X11.XDefaultRootWindow(anzeige);
@@ -208,7 +167,7 @@ public class HostBildTests
     /// Der Dekoder derselben Bibliothek (C-Schnittstelle von ISVCDecoder): liefert Größe und den
     /// Helligkeitsumfang (Y) eines dekodierten Bilds.
     /// </summary>
-    private sealed unsafe class H264Dekoder : IDisposable
+    internal sealed unsafe class H264Dekoder : IDisposable
     {
         private readonly nint _bibliothek = NativeLibrary.Load("libopenh264.so.7");
         private nint _dekoder;
