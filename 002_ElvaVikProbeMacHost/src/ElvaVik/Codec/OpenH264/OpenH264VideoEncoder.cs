@@ -81,8 +81,9 @@ public sealed unsafe class OpenH264VideoEncoder : IAsyncDisposable
     /// <summary>Kodiert ein Bild; null, wenn der Kodierer es übersprungen hat.</summary>
     public Task<EncodedFrame?> EncodeAsync(EncoderInputFrame f)
     {
+        // ForceIntraFrame(bIDR, iLayerId): -1 = alle Schichten.
         if (Interlocked.Exchange(ref _schluesselbild, 0) == 1)
-            ((delegate* unmanaged[Cdecl]<nint, byte, int>)Eintrag(ForceIntraFrame))(_kodierer, 1);
+            ((delegate* unmanaged[Cdecl]<nint, byte, int, int>)Eintrag(ForceIntraFrame))(_kodierer, 1, -1);
         fixed (byte* q = f.Bgra) NachI420(q, f.StrideBytes);
         var bild = stackalloc byte[BildGroesse];
         new Span<byte>(bild, BildGroesse).Clear();
