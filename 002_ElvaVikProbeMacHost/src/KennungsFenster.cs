@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -285,6 +286,8 @@ internal static class KennungsFenster
             }
         };
         ots.Click += (_, _) => SchutzengelSeite.Zeige(null);
+        einst.Click += (_, _) => einstellungen?.Invoke();
+        einst.IsVisible = einstellungen is not null;
 
         // Only the ID copy button shows single symbols. The other buttons get a text block. After
         // 1.5 s, the original content is restored from schluessel.

@@ -239,6 +239,8 @@ public static class Programm
         };
         // Sitzungsanzeige verdrahten
         Sitzungsschild.Verbinde(dienst, system, Melde);
+        // Selbstaktualisierung: der Systemdienst stößt sie regelmäßig an
+        if (system) _ = Aktualisierungslauf.PlaneAsync(Melde, dienst.Lebensende);
         // Kontozuordnung festhalten, sobald der Dienst sie meldet
         dienst.KontoZugeordnet += key =>
         {

@@ -61,6 +61,7 @@ internal static class SchutzengelSeite
         // before the caller places it elsewhere.
         var inhalt = (Control)seite.Content!;
         seite.Content = null;
+        if (inhalt is Panel p) p.Background = Papier;
         return inhalt;
     }
 

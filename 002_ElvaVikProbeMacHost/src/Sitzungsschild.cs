@@ -710,6 +710,7 @@ internal static partial class Sitzungsschild
         {
             RequestedThemeVariant = Environment.GetEnvironmentVariable("ELVAVIK_BILDSCHEMA") == "Dunkel"
                 ? ThemeVariant.Dark : ThemeVariant.Light;
+            _dunkel = RequestedThemeVariant == ThemeVariant.Dark;
             _stand = new Schildstand("pruefbild", [], false);
             _chatstand = new Chatstand("pruefbild", 0, 1, new[] { new Chatzeile(1, false, "Hallo! Können Sie das Fenster jetzt sehen?"),
                 new Chatzeile(2, true, "Ja, das Fenster ist sichtbar. Vielen Dank!") }, null, true);

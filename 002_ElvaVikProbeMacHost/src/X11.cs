@@ -49,6 +49,9 @@ internal static unsafe class X11
         int loeschen, nint art, out nint echteArt, out int echtesFormat, out ulong anzahl, out ulong rest, out nint daten);
     [DllImport(Lib)] internal static extern int XQueryPointer(nint anzeige, nint fenster, out nint wurzel, out nint kind,
         out int wurzelX, out int wurzelY, out int fensterX, out int fensterY, out uint maske);
+    [DllImport(Lib)] internal static extern byte XKeysymToKeycode(nint anzeige, nuint zeichen);
+    /// <summary>Füllt 32 Bytes: je ein Bit pro Tastencode, gesetzt = gedrückt.</summary>
+    [DllImport(Lib)] internal static extern int XQueryKeymap(nint anzeige, byte[] tasten);
 
     [DllImport(Test)] internal static extern int XTestQueryExtension(nint anzeige, out int ereignis, out int fehler, out int haupt, out int neben);
     [DllImport(Test)] internal static extern int XTestFakeMotionEvent(nint anzeige, int schirm, int x, int y, ulong verzug);
