@@ -9,7 +9,7 @@ internal static partial class Aktualisierungssitzungen
     /// Frischeregel des Schilds (mit Stand, jünger als 6 s, höchstens 1 s voraus). Fehlt die Datei,
     /// ist nichts belegt; eine zu große oder unlesbare Meldung gilt als belegt.
     /// </summary>
-    private static bool Belegt(string pfad, DateTime jetzt)
+    internal static bool Belegt(string pfad, DateTime jetzt)
     {
         if (!File.Exists(pfad)) return false;
         using var datei = Oeffne(pfad);
