@@ -61,7 +61,7 @@ internal static class Hostmenue
         if (zustand.AustauschordnerVorhanden) punkte.Add(new() { Id = "austausch", Beschriftung = T("H.Menue.Austausch") });
         if (zustand.AktualisierungMoeglich) punkte.Add(new() { Id = "aktualisieren", Beschriftung = T("H.Menue.Aktualisieren") });
         punkte.Add(new() { Id = "schutzengel", Beschriftung = T("H.Engel.Fenstertitel") });
-        punkte.Add(new() { Id = "einstellungen", Beschriftung = T("H.Menue.Einstellungen") });
+        punkte.Add(new() { Id = "einstellungen", Beschriftung = T("H.Einst.Kopf") });
         return punkte.ToArray();
     }
 
