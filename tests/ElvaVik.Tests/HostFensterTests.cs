@@ -79,4 +79,31 @@ public class HostFensterTests
         Assert.Equal(3, anzahl);
         Assert.Equal(anzahl, stelle.Meldungen.Count);
     }
+
+    [Fact]
+    public void LokalesEscLiestDieTasteAuchNachDispose()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) || X11.XOpenDisplay(0) is not (> 0 and var anzeige)) return;
+        var zustaende = new List<bool>();
+        var esc = new LokalesEsc(false, zustaende.Add);
+        try
+        {
+            var code = X11.XKeysymToKeycode(anzeige, 0xff1b);
+            X11.XTestFakeKeyEvent(anzeige, code, 1, 0);
+            X11.XSync(anzeige, 0);
+            esc.Pruefe();
+            X11.XTestFakeKeyEvent(anzeige, code, 0, 0);
+            X11.XSync(anzeige, 0);
+            esc.Dispose();
+            Assert.False(esc.Bereit);
+            esc.Pruefe();
+            Assert.True(esc.Bereit);
+            Assert.Equal([true, false], zustaende);
+        }
+        finally
+        {
+            esc.Dispose();
+            X11.XCloseDisplay(anzeige);
+        }
+    }
 }
