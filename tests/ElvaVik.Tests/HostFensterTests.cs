@@ -2,6 +2,7 @@ extern alias host;
 using System.Net;
 using System.Reflection;
 using System.Text.Json;
+using host::ElvaVik.Host.Windows;
 using host::ElvaVik.Probe.MacHost;
 
 namespace ElvaVik.Tests;
@@ -78,6 +79,23 @@ public class HostFensterTests
         await Pruefe(alarm);
         Assert.Equal(3, anzahl);
         Assert.Equal(anzahl, stelle.Meldungen.Count);
+    }
+
+    [Fact]
+    public void HostmenueTraegtFassungRechteUndTrennpunkte()
+    {
+        var punkte = Hostmenue.Baue(new Menuezustand
+        {
+            Fassung = "1.2.3",
+            Sitzungen = [new Sitzungseintrag("v1", "Alex", "", true, false, true, false)],
+            Freigaben = [new Freigabeeintrag("v1", "Alex", DateTime.UtcNow.AddHours(1)), new Freigabeeintrag("v2", "Sam", DateTime.UtcNow.AddHours(2))],
+        }, Hostsprachwahl.Deutsch);
+        Assert.Equal(["fassung", "kennung", "rechte.v1", "trennen.v1", "trennen.v2", "schutzengel", "einstellungen"],
+            punkte.Where(p => !p.Trenner).Select(p => p.Id));
+        Assert.Contains("1.2.3", punkte[0].Beschriftung);
+        var rechte = punkte.Single(p => p.Id == "rechte.v1").Untermenue;
+        Assert.Equal(["rechte.v1.eingabe", "rechte.v1.system", "rechte.v1.zwischenablage", "rechte.v1.dateien"], rechte.Select(r => r.Id));
+        Assert.Equal([true, false, true, false], rechte.Select(r => r.Angehakt));
     }
 
     [Fact]

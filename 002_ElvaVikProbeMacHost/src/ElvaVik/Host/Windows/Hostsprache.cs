@@ -164,6 +164,15 @@ internal static class Hostsprache
         ["H.Kennung.Zustand.Angehalten"] = ("angehalten", "stopped"),
         ["H.Kennung.Schliessen"] = ("Schließen", "Close"),
 
+        ["H.Menue.Fassung"] = (null, "Version {0}"),
+        ["H.Menue.Kennung"] = ("Kennung und Kopplungscode zeigen", "Show ID and pairing code"),
+        ["H.Menue.Rechte"] = ("Rechte von {0}", "Permissions of {0}"),
+        ["H.Menue.Trennen"] = ("{0} trennen", "Disconnect {0}"),
+        ["H.Menue.Widerrufen"] = ("Freigabe für {0} widerrufen (bis {1:t})", "Revoke access for {0} (until {1:t})"),
+        ["H.Menue.WiederZulassen"] = ("Wieder zulassen: {0}", "Allow again: {0}"),
+        ["H.Menue.Austausch"] = ("Austauschordner öffnen", "Open exchange folder"),
+        ["H.Menue.Aktualisieren"] = ("Jetzt aktualisieren", "Update now"),
+
         ["H.Missbrauch.melden"] = ("Missbrauch dieses Kontos melden", "Report misuse of this account"),
         ["H.Missbrauch.abbrechen"] = ("Abbrechen", "Cancel"),
         ["H.Missbrauch.meldefrage"] = ("Hat sich dieses Konto ohne dein Einverständnis verbunden? Dann melde es.",
