@@ -156,11 +156,12 @@ public sealed class DateiEmpfang
             bruchstueck = _fortsetzung;
             if (bruchstueck is null) return false;
             // A resume needs the viewer's request, the same name and size, an unexpired period,
-            // the fragment still on disk and no finished file at the target. Any mismatch deletes
-            // the fragment.
+            // the fragment still on disk and not yet complete, and no finished file at the target.
+            // Any mismatch deletes the fragment.
             if (!gewuenscht || bruchstueck.Name != name || bruchstueck.Groesse != groesse
                 || bruchstueck.BisUtc <= DateTime.UtcNow
-                || !File.Exists(bruchstueck.ZielPfad + ".teil") || File.Exists(bruchstueck.ZielPfad))
+                || !File.Exists(bruchstueck.ZielPfad + ".teil") || File.Exists(bruchstueck.ZielPfad)
+                || new FileInfo(bruchstueck.ZielPfad + ".teil").Length >= groesse)
             {
                 Verwirf(); return false;
             }

@@ -73,7 +73,8 @@ internal sealed class DesktopEinstellungen
             try
             {
                 var pfad = Path.Combine(_ordner, "einstellungen.json");
-                var dokument = Lies(pfad) ?? new JsonObject();
+                JsonObject dokument;
+                try { dokument = Lies(pfad) ?? new JsonObject(); } catch (JsonException) { dokument = new JsonObject(); }
                 var stammdaten = dokument["ElvaVik"] as JsonObject ?? new JsonObject();
                 if (stammdaten.Parent is null) dokument["ElvaVik"] = stammdaten;
                 stammdaten["RequirePin"] = stand.RequirePin;

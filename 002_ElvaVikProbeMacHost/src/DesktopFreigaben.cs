@@ -39,7 +39,7 @@ internal sealed class DesktopFreigaben
                 // Datei leert nur den Speicher und verhindert nicht, dass neu abgelegt wird.
                 _werte = liste
                     .Where(f => f is { Schluessel.Length: > 0 and <= 4096, Betrachter.Length: > 0 and <= 256,
-                                       Name.Length: <= 120, Rechte: not null } && f.Bis > Jetzt
+                                       Name: null or { Length: <= 120 }, Rechte: not null } && f.Bis > Jetzt
                                 && f.Bis <= Jetzt.AddHours(12))
                     .Take(512).DistinctBy(f => f.Schluessel).ToDictionary(f => f.Schluessel, StringComparer.Ordinal);
             }

@@ -57,7 +57,7 @@ internal sealed class DesktopPin
             var a = new Anfrage(Guid.NewGuid().ToString("N"),
                 RandomNumberGenerator.GetInt32(10000).ToString("D4"),
                 betrachter, schluessel, DesktopSitzungen.Saeubere(name, 120),
-                DesktopSitzungen.Saeubere(rueckruf, 64), konto, Jetzt.AddMinutes(2));
+                DesktopSitzungen.Saeubere(rueckruf, 64), konto, Jetzt.AddMinutes(2), Rechte: new DesktopRechte());
             _offen[a.Id] = a;
             return a;
         }

@@ -160,6 +160,49 @@ internal static class Werkzeuge
         }
     }
 
+    /// <summary>
+    /// Führt eine Pfadaktion aus: "explorer-pfad" öffnet den Pfad, "ordner-inhalt" listet ihn.
+    /// Nur mit eigenem Konto, dauerhafter Freigabe, System- und Dateirecht; (false, "") heißt nicht angenommen.
+    /// </summary>
+    internal static async Task<(bool ok, string text)> PfadaktionAsync(string id, string? pfad, bool eigenesKonto,
+        bool einmalig, string? konto, bool systemrecht, bool dateirecht, CancellationToken ct)
+    {
+        if (!IstPfadaktion(id) || !PfadZugang(eigenesKonto, einmalig, konto, systemrecht, dateirecht)) return (false, "");
+        // Im Systemdienst gilt das Zuhause des angemeldeten Desktopnutzers.
+        var home = PfadkontextQuelle is null
+            ? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
+            : Systemdienst.AktiveSitzung() is { } sitzung ? "/home/" + sitzung.Benutzer : null;
+        var p = NormalisierePfad(pfad ?? "", home);
+        if (p is null) return (false, "");
+        var kontext = PfadkontextQuelle?.Invoke();
+        if (kontext is not null && !kontext.Aktuell()) return (false, "");
+        ProcessStartInfo start;
+        if (id == "explorer-pfad")
+        {
+            start = Prozessstart("xdg-open", p);
+            start.RedirectStandardOutput = false;
+            start.RedirectStandardError = false;
+        }
+        else
+        {
+            start = Prozessstart("ls", "-la", "--", p);
+        }
+        try
+        {
+            start = kontext?.Vorbereiten(start) ?? start;
+            using var frist = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            frist.CancelAfter(Frist);
+            var (code, text) = await StartePfadprozessAsync(start, frist.Token);
+            return (code == 0, text);
+        }
+        catch (UnauthorizedAccessException) { return (false, ""); }
+        catch (Exception e) when (e is OperationCanceledException && !ct.IsCancellationRequested)
+        {
+            return (false, ElvaVik.Host.Windows.Hostsprache.Text("H.Werkzeug.Zeitueberschreitung"));
+        }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or IOException) { return (false, e.Message); }
+    }
+
     private static Werkzeug[] Mac() => new[]
     {
         Sh("ip-intern", "H.Werkzeug.IpIntern", "Netzwerk", "ifconfig | awk '/^[a-z]/{n=$1} /inet / && $2!=\"127.0.0.1\"{print n\" \"$2}'"),
@@ -219,8 +262,7 @@ internal static class Werkzeuge
     public static async Task<(bool ok, string text)> AusfuehrenAsync(string id)
     {
         var werkzeug = Liste.FirstOrDefault(w => w.Id == id);
-        // Unknown ids and path actions are refused here, so path actions run only through the
-        // separate path route.
+        // Unknown ids and path actions are refused here; path actions run through PfadaktionAsync.
         if (werkzeug is null || werkzeug.MitPfad) return (false, "");
 
         var start = new ProcessStartInfo(werkzeug.Programm)
