@@ -126,7 +126,8 @@ public static class Programm
                 Melde("DRM: " + drmFehler);
                 return 2;
             }
-            Melde(drm.Pruefe(out var grund) ? "DRM ok: " + grund : "DRM nicht lesbar: " + grund);
+            var lesbar = drm.Pruefe(out var grund);
+            Melde(lesbar ? "DRM ok: " + grund : "DRM nicht lesbar: " + grund);
             // Erstes Bild als PPM nach /tmp schreiben
             {
                 // Only the first screen is written to the file.
@@ -138,7 +139,7 @@ public static class Programm
                 // Four bytes per pixel: 1366x768 needs 4,196,352 bytes here and 3,147,264 for the
                 // RGB copy.
                 var bgra = new byte[bw * bh * 4];
-                if (drm.Hole(0, bw, bh, bgra))
+                if (lesbar && drm.Hole(0, bw, bh, bgra))
                 {
                     await using var f = File.Create("/tmp/elvavik-drm.ppm");
                     var kopf = System.Text.Encoding.ASCII.GetBytes($"P6\n{bw} {bh}\n255\n");
@@ -256,6 +257,9 @@ public static class Programm
         // DisposeAsync still runs.
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; ende.TrySetResult(); };
         AppDomain.CurrentDomain.ProcessExit += (_, _) => ende.TrySetResult();
+        // SIGTERM abfangen, damit die Schleife endet und DisposeAsync noch läuft.
+        using var beenden = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+            System.Runtime.InteropServices.PosixSignal.SIGTERM, k => { k.Cancel = true; ende.TrySetResult(); });
         while (!ende.Task.IsCompleted)
         {
             // Wakes on shutdown or at the latest after 10 seconds to run the two checks below.

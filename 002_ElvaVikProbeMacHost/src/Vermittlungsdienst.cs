@@ -40,7 +40,7 @@ internal sealed partial class Vermittlungsdienst : IAsyncDisposable
         _vermittlung = vermittlung.TrimEnd('/');
         _melde = melde;
         _ordner = ordner ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "elvavik");
-        Identitaet = Identitaetsquelle?.Invoke() ?? DeviceIdentity.LoadOrCreate();
+        Identitaet = Identitaetsquelle?.Invoke() ?? DeviceIdentity.LoadOrCreate(ordner);
         Einstellungen = new DesktopEinstellungen(_ordner, AppContext.BaseDirectory);
         Einstellungen.Lade();
         Hostsprache.Bestimme(Einstellungen.Stand.Sprache);
