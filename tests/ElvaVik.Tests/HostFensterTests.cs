@@ -82,6 +82,65 @@ public class HostFensterTests
     }
 
     [Fact]
+    public void AktualisierungWartetNurAufEineFrischeSitzungsmeldung()
+    {
+        var ordner = Directory.CreateTempSubdirectory("elvavik-belegt-");
+        try
+        {
+            var pfad = Path.Combine(ordner.FullName, "sitzung");
+            var jetzt = DateTime.UtcNow;
+            bool Belegt(string inhalt)
+            {
+                File.WriteAllText(pfad, inhalt);
+                return Aktualisierungssitzungen.Belegt(pfad, jetzt);
+            }
+            string Meldung(Schildstand? stand, DateTime zeit) => JsonSerializer.Serialize(new Sitzungsschild.Meldung(stand!, zeit));
+            var stand = new Schildstand(Guid.NewGuid().ToString("N"), [new Schildkontakt("Alex", "")]);
+
+            Assert.False(Aktualisierungssitzungen.Belegt(pfad, jetzt));
+            Assert.True(Belegt(Meldung(stand, jetzt.AddSeconds(-5))));
+            Assert.False(Belegt(Meldung(stand, jetzt.AddSeconds(-6))));
+            Assert.False(Belegt(Meldung(stand, jetzt.AddSeconds(2))));
+            Assert.False(Belegt(Meldung(null, jetzt)));
+            // Unklar heißt belegt: kaputte oder zu große Meldung.
+            Assert.True(Belegt("{\"Stand\":"));
+            Assert.True(Belegt(Meldung(stand, jetzt) + new string(' ', 131072)));
+        }
+        finally { ordner.Delete(true); }
+    }
+
+    [Fact]
+    public async Task SchildanfrageWirdEinmalAusgefuehrtUndBeantwortet()
+    {
+        var ordner = Directory.CreateTempSubdirectory("elvavik-schild-");
+        Sitzungsschild.Pruefordner = ordner.FullName;
+        try
+        {
+            var anfragen = Directory.CreateDirectory(Path.Combine(ordner.FullName, "benutzer", "anfragen"));
+            var kennung = Guid.NewGuid().ToString("N");
+            var id = Guid.NewGuid().ToString("N");
+            var uid = (int)Libc.geteuid();
+            var gesehen = new HashSet<string>();
+            var ausgefuehrt = new List<string>();
+            Task<bool> Fuehre(string aktion) { ausgefuehrt.Add(aktion); return Task.FromResult(aktion == "trennen"); }
+            Task? Beantworte(string k) => Sitzungsschild.BeantworteTrennwunsch(false, uid, k, gesehen, Fuehre, _ => { });
+
+            File.WriteAllText(Path.Combine(anfragen.FullName, "trennen"), JsonSerializer.Serialize(new Sitzungsschild.Anfrage(id, kennung, "trennen")));
+            Assert.Null(Beantworte(Guid.NewGuid().ToString("N")));
+            await Beantworte(kennung)!;
+            Assert.Null(Beantworte(kennung));
+            Assert.Equal(["trennen"], ausgefuehrt);
+            var antwort = JsonSerializer.Deserialize<Sitzungsschild.Antwort>(File.ReadAllText(Path.Combine(ordner.FullName, "benutzer", "schild-antwort")));
+            Assert.Equal(new Sitzungsschild.Antwort(id, true), antwort);
+        }
+        finally
+        {
+            Sitzungsschild.Pruefordner = null;
+            ordner.Delete(true);
+        }
+    }
+
+    [Fact]
     public void HostmenueTraegtFassungRechteUndTrennpunkte()
     {
         var punkte = Hostmenue.Baue(new Menuezustand
