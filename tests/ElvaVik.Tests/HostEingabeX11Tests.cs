@@ -5,6 +5,7 @@ using host::ElvaVik.Probe.MacHost;
 
 namespace ElvaVik.Tests;
 
+[Collection(nameof(HostBildTests))]
 public class HostEingabeX11Tests
 {
     [Fact]

@@ -7,6 +7,7 @@ using host::ElvaVik.Probe.MacHost;
 
 namespace ElvaVik.Tests;
 
+[Collection(nameof(HostBildTests))]
 public class HostFensterTests
 {
     /// <summary>Nimmt die Meldungen des Familienalarms an, statt sie zu verschicken.</summary>
