@@ -102,7 +102,7 @@ internal sealed partial class Vermittlungsdienst
         {
             Fassung = typeof(Vermittlungsdienst).Assembly.GetName().Version?.ToString(3) ?? "",
             AustauschordnerVorhanden = Directory.Exists(DateiEmpfang.Ordner),
-            AktualisierungMoeglich = Environment.IsPrivilegedProcess && File.Exists("/var/lib/dpkg/info/elvavik-host.list"),
+            AktualisierungMoeglich = Aktualisierungslauf.Moeglich,
             Sitzungen = Live().Select(s => new Sitzungseintrag(s.Betrachter!, s.Zugang!.Kontakt.Name, s.Zugang.Kontakt.Rueckruf ?? "",
                 s.Rechte.Eingabe, s.Rechte.System, s.Rechte.Zwischenablage, s.Rechte.Dateien)).ToArray(),
             Freigaben = Freigaben.Liste().Select(f => new Freigabeeintrag(f.Betrachter, f.Name, f.Bis)).ToArray(),
@@ -164,10 +164,8 @@ internal sealed partial class Vermittlungsdienst
             case "wiederzulassen":
                 Sitzungen.WiederZulassen();
                 return 200;
-            case "aktualisieren" when Environment.ProcessPath is { } programm:
-                // Außerhalb der eigenen Einheit, damit ein Neustart des Dienstes die Installation nicht abbricht.
-                try { Process.Start(new ProcessStartInfo("systemd-run", ["--no-block", "--collect", programm, "--aktualisieren"]))?.Dispose(); }
-                catch (Exception e) { _melde("Aktualisierung nicht gestartet: " + e.Message); }
+            case "aktualisieren":
+                Aktualisierungslauf.Starte(_melde);
                 return 200;
             case not null when id.StartsWith("trennen.", StringComparison.Ordinal):
                 _ = TrenneAlleAsync(id["trennen.".Length..], true, false);
