@@ -35,7 +35,7 @@ internal sealed partial class Vermittlungsdienst : IAsyncDisposable
     private string? _ausweisSchluessel;
     private bool? _zuletztGesperrt;
 
-    public Vermittlungsdienst(string vermittlung, Action<string> melde, string? ordner = null)
+    public Vermittlungsdienst(string vermittlung, Action<string> melde, string? ordner = null, DesktopNetzlage? netzlage = null)
     {
         _vermittlung = vermittlung.TrimEnd('/');
         _melde = melde;
@@ -57,7 +57,8 @@ internal sealed partial class Vermittlungsdienst : IAsyncDisposable
             (nummer, ausgabe) => Aufnahme.StarteDesktopAsync(nummer, ausgabe, () => Bildschutz.Generation, melde),
             aufnahme => { if (_eingabe is { } e) e.Bereich = aufnahme?.Desktopbereich; },
             Bildausgabe, melde);
-        _netzlage = DesktopNetzlage.Erzeuge(_ordner);
+        // Tests geben eine Netzlage ohne Messung vor: die echte Messung spricht eine fremde Messstelle an.
+        _netzlage = netzlage ?? DesktopNetzlage.Erzeuge(_ordner);
     }
 
     /// <summary>Nur im Systemdienst gesetzt: die Identität unter /var/lib/elvavik.</summary>

@@ -6,6 +6,7 @@ using ElvaVik.Codec.Abstractions;
 using ElvaVik.DeviceDirectory.Client;
 using ElvaVik.Probe.Kern;
 using host::ElvaVik.Probe.MacHost;
+using host::ElvaVik.Shell.Windows;
 
 namespace ElvaVik.Tests;
 
@@ -34,7 +35,10 @@ public sealed class SitzungEndeZuEndeTests(Vermittlungsersatz vermittlung) : ICl
             var verbunden = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             var gekoppelt = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             await using var dienst = new Vermittlungsdienst(vermittlung.Adresse,
-                m => { if (m == "Vermittlung verbunden.") verbunden.TrySetResult(); }, Path.Combine(ordner, "daten"));
+                m => { if (m == "Vermittlung verbunden.") verbunden.TrySetResult(); }, Path.Combine(ordner, "daten"),
+                // Keine Durchsatzmessung: sie ginge an eine Messstelle im Internet.
+                new DesktopNetzlage(new Durchsatzautomatik(Path.Combine(ordner, "durchsatz.json"),
+                    () => new Durchsatznetz("test", false, false), (_, _) => throw new InvalidOperationException("keine Messung"))));
             dienst.KontoZugeordnet += k => gekoppelt.TrySetResult(k);
             await dienst.StarteAsync("e2e-host");
             await verbunden.Task.WaitAsync(Frist);
