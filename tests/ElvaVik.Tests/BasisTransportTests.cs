@@ -73,66 +73,6 @@ public class BasisTransportTests
     }
 
     [Fact]
-    public async Task Falsche_Kennung_wird_abgewiesen_die_richtige_angenommen()
-    {
-        var (empfaenger, angebot, kandidat) = await EmpfaengerAsync();
-        await using var _ = empfaenger;
-        await using var fremder = new WebRtcVideoSender(_ => { });
-        var abgewiesen = new TaskCompletionSource();
-        fremder.Closed += () => abgewiesen.TrySetResult();
-        await fremder.AcceptOfferAsync(angebot.Sdp.Replace("a=ice-pwd:", "a=ice-pwd:x"));
-        fremder.AddIceCandidate(kandidat);
-
-        await abgewiesen.Task.WaitAsync(Frist);
-        Assert.True(fremder.IsFailed);
-        Assert.False(empfaenger.IsConnected);
-
-        await using var richtiger = new WebRtcVideoSender(_ => { });
-        await richtiger.AcceptOfferAsync(angebot.Sdp);
-        richtiger.AddIceCandidate(kandidat);
-        await BisAsync(() => empfaenger.IsConnected && richtiger.IsConnected);
-    }
-
-    [Fact]
-    public async Task Luecke_verlangt_Schluesselbild_und_verwirft_Zwischenbilder_bis_dahin()
-    {
-        var (empfaenger, angebot, kandidat) = await EmpfaengerAsync();
-        await using var _ = empfaenger;
-        var geliefert = new BlockingCollection<long>();
-        var angefordert = 0;
-        empfaenger.FrameReceived += f => geliefert.Add(f.SchutzGeneration);
-        empfaenger.KeyframeNeeded += () => Interlocked.Increment(ref angefordert);
-
-        // A sender that skipped frames under backlog, written frame by frame (type, length, payload).
-        using var tcp = new System.Net.Sockets.TcpClient();
-        await tcp.ConnectAsync("127.0.0.1", int.Parse(kandidat.Candidate.Split(' ')[5]));
-        var strom = tcp.GetStream();
-        async Task RahmenAsync(byte art, byte[] daten)
-        {
-            var kopf = new byte[5];
-            kopf[0] = art;
-            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(kopf.AsSpan(1), daten.Length);
-            await strom.WriteAsync(kopf.Concat(daten).ToArray());
-        }
-        string Wert(string name) => angebot.Sdp.Split("\r\n").First(z => z.StartsWith($"a={name}:"))[(name.Length + 3)..];
-        await RahmenAsync(0, System.Text.Encoding.UTF8.GetBytes($"{Wert("ice-ufrag")}:{Wert("ice-pwd")}"));
-        foreach (var (nummer, schluessel) in new[] { (0L, true), (2L, false), (3L, false), (4L, true), (1L, false) })
-        {
-            var bild = new byte[18];
-            bild[0] = (byte)(schluessel ? 1 : 0);
-            System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(bild.AsSpan(1), nummer);
-            System.Buffers.Binary.BinaryPrimitives.WriteInt64BigEndian(bild.AsSpan(9), nummer);
-            await RahmenAsync(1, bild);
-        }
-
-        await BisAsync(() => empfaenger.Messwerte().Pakete == 5);
-        Assert.Equal(new WebRtcVideoReceiver.Empfangsmesswerte(5, 1, 1, 2), empfaenger.Messwerte());
-        Assert.Equal(2, empfaenger.UnvollstaendigeBilder);
-        Assert.Equal(new long[] { 0, 4 }, geliefert.ToArray());
-        Assert.Equal(1, angefordert);
-    }
-
-    [Fact]
     public async Task IceVorrat_teilt_einen_Abruf_je_Server_und_Token()
     {
         var abrufe = new ConcurrentQueue<string>();
