@@ -264,21 +264,6 @@ public sealed class BetrachterTests : IDisposable
     }
 
     [Fact]
-    public async Task Hochladen_setzt_am_Dateiende_fort_und_sendet_nur_das_Ende()
-    {
-        var gesendet = new BlockingCollection<string>();
-        var weg = new Dateiweg(gesendet.Add);
-        string Naechste() => gesendet.TryTake(out var n, 10_000) ? n : throw new TimeoutException();
-        var lauf = weg.SendeAsync("a.bin", new MemoryStream(new byte[100]), 100);
-        Assert.Contains("\"file-begin\"", Naechste());
-        weg.Bearbeite("file-ready", """{"kind":"file-ready","offset":100}""");
-        Assert.Equal("""{"kind":"file-end"}""", Naechste());
-        weg.Bearbeite("file-result", """{"kind":"file-result","dir":"up","ok":true,"text":"Empfangen"}""");
-        Assert.Equal((true, "Empfangen"), await lauf);
-        Assert.Equal(100, weg.Fortgesetzt);
-    }
-
-    [Fact]
     public async Task Verbindung_verwirft_nur_aussichtslose_Wegkandidaten()
     {
         var eigener = new TaskCompletionSource<IceCandidate>();

@@ -262,6 +262,19 @@ public class ViewerStartTests
     }
 
     [Fact]
+    public async Task Dateiweg_setzt_am_Dateiende_fort_und_sendet_nur_das_Ende()
+    {
+        var host = new Hostleitung();
+        var lauf = host.Weg.SendeAsync("a.bin", new MemoryStream(new byte[100]), 100);
+        Assert.Contains("\"file-begin\"", host.Naechste());
+        host.Antworte("file-ready", """{"kind":"file-ready","offset":100}""");
+        Assert.Equal("""{"kind":"file-end"}""", host.Naechste());
+        host.Antworte("file-result", """{"kind":"file-result","dir":"up","ok":true,"text":"Empfangen"}""");
+        Assert.Equal((true, "Empfangen"), await lauf);
+        Assert.Equal(100, host.Weg.Fortgesetzt);
+    }
+
+    [Fact]
     public async Task Dateiweg_Absagen_vor_dem_Senden()
     {
         var host = new Hostleitung();
