@@ -46,7 +46,7 @@ public class BasisTransportTests
         // The candidate arrives before the offer, as it may through the relay.
         sender.AddIceCandidate(kandidat);
         empfaenger.AcceptAnswer(await sender.AcceptOfferAsync(angebot.Sdp));
-        await BisAsync(() => empfaenger.IsConnected && sender.IsControlChannelOpen);
+        await BisAsync(() => empfaenger.IsConnected && sender.IsConnected);
 
         Assert.True(sender.SendFrame(new EncodedFrame(new byte[] { 0, 0, 0, 1, 0x65 }, true) { SchutzGeneration = 3 }));
         Assert.True(sender.SendFrame(new EncodedFrame(new byte[] { 0, 0, 0, 1, 0x41 }, false) { SchutzGeneration = 4 }));

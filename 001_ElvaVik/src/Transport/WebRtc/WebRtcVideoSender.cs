@@ -52,7 +52,7 @@ public sealed class WebRtcVideoSender : IAsyncDisposable
         || (!_verbunden && (Volatile.Read(ref _geschlossen) != 0
             || (Interlocked.Read(ref _angebotSeit) is var seit and not 0 && Environment.TickCount64 - seit > WegfristMs)));
 
-    public bool IsControlChannelOpen => _verbunden && Volatile.Read(ref _leitung)?.Offen == true;
+    private bool IsControlChannelOpen => _verbunden && Volatile.Read(ref _leitung)?.Offen == true;
 
     /// <summary>Nimmt das Angebot des Betrachters an und liefert die eigene Antwort.</summary>
     public Task<SessionDescription> AcceptOfferAsync(string offerSdp)
