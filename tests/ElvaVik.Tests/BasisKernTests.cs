@@ -74,11 +74,11 @@ public sealed class BasisKernTests : IDisposable
         Assert.True(schutz.Esc(true, true));
 
         // Zu kurz gehalten oder mit alter Revision: die Sperre bleibt.
-        schutz.Halten("lauf", gesperrt.Revision, "h1", true, Schutzpruefung.HaltezeitMs - 1);
-        schutz.Halten("lauf", gesperrt.Revision - 1, "h1", true, Schutzpruefung.HaltezeitMs);
+        schutz.Halten("lauf", gesperrt.Revision, "h1", true, 2999);
+        schutz.Halten("lauf", gesperrt.Revision - 1, "h1", true, 3000);
         Assert.True(schutz.Stand.Gesperrt);
 
-        schutz.Halten("lauf", gesperrt.Revision, "h1", true, Schutzpruefung.HaltezeitMs);
+        schutz.Halten("lauf", gesperrt.Revision, "h1", true, 3000);
         Assert.False(schutz.Stand.Gesperrt);
         Assert.Equal([true, false], sperren);
         Assert.False(schutz.Esc(true, true));
@@ -109,11 +109,11 @@ public sealed class BasisKernTests : IDisposable
         Assert.True(schutz.Stand.Bereit);
         // Eine ausgefallene Erkennung hebt die Sperre nicht auf, und Freigeben geht dann nicht.
         schutz.Befund("lauf", [], false, false, "bankfenster");
-        schutz.Halten("lauf", schutz.Stand.Revision, "h", true, Schutzpruefung.HaltezeitMs);
+        schutz.Halten("lauf", schutz.Stand.Revision, "h", true, 3000);
         Assert.True(schutz.Stand.Gesperrt);
         // Bleiben Befunde aus, gilt die Erkennung als nicht bereit.
         schutz.Befund("lauf", bank, true, true, "bankfenster");
-        jetzt += Schutzpruefung.FrischeMs + 1;
+        jetzt += 3001;
         schutz.PruefeFrische();
         Assert.False(schutz.Stand.Bereit);
         // Ohne Bankfenster fällt die Sperre; mit dem Ende des Laufs ebenso.

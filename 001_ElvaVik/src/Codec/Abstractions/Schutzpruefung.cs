@@ -11,9 +11,9 @@ public sealed record Schutzpruefstand(string Kennung, long Revision, bool Gesper
 public class Schutzpruefung
 {
     /// <summary>So lange muss "Ja" gehalten werden, bis die offenen Bankfenster freigegeben sind.</summary>
-    public const long HaltezeitMs = 3000;
+    private const long HaltezeitMs = 3000;
     /// <summary>Ein Befund, der älter ist, gilt nicht mehr: die Erkennung ist dann nicht bereit.</summary>
-    public const long FrischeMs = 3000;
+    private const long FrischeMs = 3000;
 
     private readonly object _schloss = new();
     private readonly Action<bool> _setzeSperre;
