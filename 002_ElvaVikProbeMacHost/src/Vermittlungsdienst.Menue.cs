@@ -15,7 +15,7 @@ internal sealed partial class Vermittlungsdienst
     private sealed record Kontaktliste(bool Zugeordnet, FamilienHostkontakt[]? Kontakte);
 
     private HttpListener? _hoerer;
-    private string? _aktion, _meldung;
+    private string? _aktion;
     private byte[]? _bild;
 
     /// <summary>Nimmt Anfragen an; ist der Port noch belegt (Wechsel zwischen Benutzer-Host und Dienst), erneut versuchen.</summary>
@@ -112,9 +112,9 @@ internal sealed partial class Vermittlungsdienst
             a.Rueckruf, a.ZwoelfStunden, a.Rechte ?? new DesktopRechte()));
         lock (_schloss)
             pins = pins.Concat(_gaeste.Values.Select(g => new DesktopPinAnzeige(g.Id, "", g.Name, g.Rueckruf, false, new DesktopRechte(), Fremd: true))).ToArray();
-        // Aktion und Meldung gelten einmal: die Anzeige handelt bei jeder Abfrage, die sie trägt.
+        // Eine Aktion gilt einmal: die Anzeige handelt bei jeder Abfrage, die sie trägt. Eine Meldung hat der Dienst nicht.
         return new DesktopUiStand(Hostmenue.Baue(zustand, Hostsprache.Aktuell), Einstellungen.Stand, pins.ToArray(),
-            Interlocked.Exchange(ref _aktion, null)!, Interlocked.Exchange(ref _meldung, null)!, DateiEmpfang.Ordner);
+            Interlocked.Exchange(ref _aktion, null)!, null!, DateiEmpfang.Ordner);
     }
 
     /// <summary>Die letzten 64 KiB des Protokolls.</summary>
