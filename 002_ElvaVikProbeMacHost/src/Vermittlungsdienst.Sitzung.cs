@@ -255,8 +255,8 @@ internal sealed partial class Vermittlungsdienst
             if (s.Beendet) return;
             erste = !_verbindungen.Values.Any(x => x.Live);
             if (erste) _kennung = Guid.NewGuid().ToString("N");
-            s.Empfang = new DateiEmpfang(o => Sende(s, JsonSerializer.Serialize(o)), _melde);
-            s.Versand = new DateiVersand(o => Sende(s, JsonSerializer.Serialize(o)), _melde);
+            s.Empfang = new DateiEmpfang(o => Sende(s, o), _melde);
+            s.Versand = new DateiVersand(o => Sende(s, o), _melde);
             s.Live = true;
         }
         Veroeffentliche();
