@@ -14,10 +14,7 @@ internal static partial class Aktualisierungssitzungen
         if (!File.Exists(pfad)) return false;
         using var datei = Oeffne(pfad);
         var inhalt = new byte[131072 + 1];
-        var gelesen = 0;
-        int n;
-        while (gelesen < inhalt.Length && (n = datei.Read(inhalt, gelesen, inhalt.Length - gelesen)) > 0)
-            gelesen += n;
+        var gelesen = datei.ReadAtLeast(inhalt, inhalt.Length, throwOnEndOfStream: false);
         if (gelesen > 131072) return true;
         try
         {
