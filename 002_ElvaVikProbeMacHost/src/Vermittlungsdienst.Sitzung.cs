@@ -11,7 +11,7 @@ namespace ElvaVik.Probe.MacHost;
 /// <summary>Der Weg einer Sitzung: Zugang, PIN, Angebot, Ende.</summary>
 internal sealed partial class Vermittlungsdienst
 {
-    private sealed record Zugangswunsch(string? ViewerId, string? ViewerLabel, string? ViewerRueckruf, bool WantsFullSupport,
+    private sealed record Zugangswunsch(string? ViewerId, string? ViewerLabel, string? ViewerRueckruf,
         string? OeffentlicherSchluessel, string? Signatur, DateTime? NachweisZeitpunktUtc, bool NurZusehen,
         string? Wiederaufnahme, bool Dazuschalten, string? Kontoausweis, string? KontoausweisSignatur);
     internal sealed record Zugangsergebnis(bool Granted, string? RequestId = null, string? Token = null, string? Message = null,
