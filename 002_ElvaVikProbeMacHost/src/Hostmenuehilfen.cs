@@ -7,19 +7,8 @@ namespace ElvaVik.Probe.MacHost;
 /// <summary>Wo das Menügeheimnis liegt, das der Dienst schreibt und die Anzeige vorlegt.</summary>
 internal static class HostmenueSicherheit
 {
-    /// <summary>
-    /// Neben den Schilddateien des Benutzers: <c>$XDG_RUNTIME_DIR/elvavik</c>, ein leerer Wert gilt
-    /// als nicht gesetzt, sonst <c>&lt;temp&gt;/elvavik-&lt;Benutzer&gt;/elvavik</c>.
-    /// </summary>
-    internal static string Clientpfad
-    {
-        get
-        {
-            var xdg = Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR");
-            return Path.Combine(xdg is { Length: > 0 } ? xdg : Path.Combine(Path.GetTempPath(), "elvavik-" + Environment.UserName),
-                "elvavik", "menue-schluessel");
-        }
-    }
+    /// <summary>Neben den Schilddateien des Benutzers, nach derselben Ordnerregel.</summary>
+    internal static string Clientpfad => Sitzungsschild.Menueschluessel;
 }
 
 /// <summary>Das Hintergrundbild des Desktops als kleines Gerätebild (GNOME über gsettings).</summary>

@@ -9,6 +9,9 @@ internal static partial class Sitzungsschild
 {
     private const UnixFileMode Lesbar = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead;
 
+    /// <summary>Das Menügeheimnis des Benutzer-Hosts im Schildordner des Benutzers (<see cref="HostmenueSicherheit.Clientpfad"/>).</summary>
+    internal static string Menueschluessel => Path.Combine(BenutzerOrdner, "menue-schluessel");
+
     /// <summary>
     /// Verdrahtet den Dienst mit dem Schild: legt die Ordner an, schreibt die Sitzungsmeldung
     /// (jede Sekunde und sofort bei einer Änderung), prüft alle 200 ms die Anfragen des Schilds
