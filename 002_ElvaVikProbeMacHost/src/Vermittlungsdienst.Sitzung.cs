@@ -11,7 +11,7 @@ namespace ElvaVik.Probe.MacHost;
 /// <summary>Der Weg einer Sitzung: Zugang, PIN, Angebot, Ende.</summary>
 internal sealed partial class Vermittlungsdienst
 {
-    private sealed record Zugangswunsch(string? ViewerId, string? ViewerLabel, string? ViewerRueckruf, bool WantsFullSupport,
+    private sealed record Zugangswunsch(string? ViewerId, string? ViewerLabel, string? ViewerRueckruf,
         string? OeffentlicherSchluessel, string? Signatur, DateTime? NachweisZeitpunktUtc, bool NurZusehen,
         string? Wiederaufnahme, bool Dazuschalten, string? Kontoausweis, string? KontoausweisSignatur);
     internal sealed record Zugangsergebnis(bool Granted, string? RequestId = null, string? Token = null, string? Message = null,
@@ -255,8 +255,8 @@ internal sealed partial class Vermittlungsdienst
             if (s.Beendet) return;
             erste = !_verbindungen.Values.Any(x => x.Live);
             if (erste) _kennung = Guid.NewGuid().ToString("N");
-            s.Empfang = new DateiEmpfang(o => Sende(s, JsonSerializer.Serialize(o)), _melde);
-            s.Versand = new DateiVersand(o => Sende(s, JsonSerializer.Serialize(o)), _melde);
+            s.Empfang = new DateiEmpfang(o => Sende(s, o), _melde);
+            s.Versand = new DateiVersand(o => Sende(s, o), _melde);
             s.Live = true;
         }
         Veroeffentliche();
