@@ -220,7 +220,7 @@ internal sealed partial class Vermittlungsdienst : IAsyncDisposable
         lock (_schloss)
         {
             AktuellerSchildstand = _kennung is null ? null
-                : new Schildstand(_kennung, _verbindungen.Values.Where(s => s.Live).Select(s => s.Zugang!.Kontakt).ToArray());
+                : new Schildstand(_kennung, Live().Select(s => s.Zugang!.Kontakt).ToArray());
         }
     }
 
